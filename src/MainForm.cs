@@ -336,8 +336,8 @@ namespace TinyTaskbar
 
         /// <summary>
         /// Polls the new process for a main window title up to 30 times, 150 ms apart, about 4.5
-        /// seconds in all. If the process has exited, the task returns without setting
-        /// handlingNewProcess again.
+        /// seconds in all. If the process has exited, the task sets handlingNewProcess again and
+        /// returns.
         /// </summary>
         private void NewProcessEventHandler(object sender, EventArrivedEventArgs eventArgs)
         {
@@ -359,6 +359,7 @@ namespace TinyTaskbar
                     }
                     catch
                     {
+                        handlingNewProcess.Set();
                         return;
                     }
                     Thread.Sleep(150);

@@ -1,0 +1,59 @@
+// Stand-in for ShellLib, an outside shell library that no registry serves, whose
+// ApplicationDesktopToolbar registers a form as a Windows app bar. Here the form is only docked to
+// its Edge of the primary screen and kept on top.
+using System;
+using System.Drawing;
+using System.Windows.Forms;
+
+namespace ShellLib
+{
+    public enum AppBarEdges
+    {
+        Left,
+        Top,
+        Right,
+        Bottom
+    }
+
+    public class ApplicationDesktopToolbar : Form
+    {
+        public AppBarEdges Edge { get; set; }
+
+        /// <summary>
+        /// Leaves out WS_EX_DLGMODALFRAME (set by ShowIcon = false), for which Mono draws a frame
+        /// inside a borderless form; an app bar has none.
+        /// </summary>
+        protected override CreateParams CreateParams
+        {
+            get
+            {
+                CreateParams createParams = base.CreateParams;
+                createParams.ExStyle &= ~0x1;
+                return createParams;
+            }
+        }
+
+        protected override void OnLoad(EventArgs e)
+        {
+            Rectangle screen = Screen.PrimaryScreen.Bounds;
+            StartPosition = FormStartPosition.Manual;
+            TopMost = true;
+            switch (Edge)
+            {
+                case AppBarEdges.Left:
+                    Bounds = new Rectangle(screen.Left, screen.Top, Width, screen.Height);
+                    break;
+                case AppBarEdges.Top:
+                    Bounds = new Rectangle(screen.Left, screen.Top, screen.Width, Height);
+                    break;
+                case AppBarEdges.Right:
+                    Bounds = new Rectangle(screen.Right - Width, screen.Top, Width, screen.Height);
+                    break;
+                case AppBarEdges.Bottom:
+                    Bounds = new Rectangle(screen.Left, screen.Bottom - Height, screen.Width, Height);
+                    break;
+            }
+            base.OnLoad(e);
+        }
+    }
+}
