@@ -8,12 +8,11 @@ using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace TinyTaskbar.Tests
 {
     /// <summary>
     /// The bar as Program starts it, on its own thread, with the windows and input a test gives it.
+    /// tests/run gives each test a runner of its own.
     /// </summary>
     public sealed class Bar : IDisposable
     {
@@ -21,12 +20,9 @@ namespace TinyTaskbar.Tests
         private readonly List<Process> started = new List<Process>();
         public MainForm Form;
 
-        public Bar(bool keepSavedOrder = false)
+        public Bar()
         {
-            if (!keepSavedOrder)
-            {
-                new UserSettings().Reset();
-            }
+            new UserSettings().Reset();
         }
 
         public Bar Start()
@@ -60,28 +56,38 @@ namespace TinyTaskbar.Tests
         /// <summary>Opens an xterm and returns its X window id once it is shown.</summary>
         public int Window(string title, string windowClass = "CabinetWClass")
         {
-            Run("xterm", $"-class {windowClass} -T \"{title}\"", wait: false);
-            return int.Parse(Run("xdotool", $"search --sync --name \"^{title}$\""));
+            Launch("xterm", $"-class {windowClass} -T \"{title}\"");
+            return int.Parse(Run("xdotool", $"search --sync --onlyvisible --name \"^{title}$\""));
         }
 
-        public string Run(string file, string arguments, bool wait = true)
+        public Process Launch(string file, string arguments)
         {
-            var process = Process.Start(new ProcessStartInfo(file, arguments) { UseShellExecute = false, RedirectStandardOutput = wait });
+            var process = Process.Start(new ProcessStartInfo(file, arguments) { UseShellExecute = false, RedirectStandardOutput = true });
             started.Add(process);
-            if (!wait)
-            {
-                return null;
-            }
+            return process;
+        }
+
+        public string Run(string file, string arguments)
+        {
+            Process process = Launch(file, arguments);
             string output = process.StandardOutput.ReadToEnd().Trim();
             process.WaitForExit();
             return output;
         }
 
-        /// <summary>Moves the pointer to the middle of the control, then gives the xdotool commands.</summary>
-        public void Mouse(Control control, string commands)
+        /// <summary>Moves the pointer to (x, y) of the control, then gives the xdotool commands.</summary>
+        public void Mouse(Control control, int x, int y, string commands)
         {
-            Point center = OnUi(() => control.PointToScreen(new Point(control.Width / 2, control.Height / 2)));
-            Run("xdotool", $"mousemove {center.X} {center.Y} sleep 0.3 {commands}");
+            Point point = OnUi(() => control.PointToScreen(new Point(x, y)));
+            Run("xdotool", $"mousemove {point.X} {point.Y} sleep 0.3 {commands}");
+        }
+
+        /// <summary>Clicks the only item of the menu once it shows.</summary>
+        public void ClickMenuItem(ContextMenuStrip menu)
+        {
+            WaitFor(() => OnUi(() => menu.Visible));
+            Rectangle item = OnUi(() => menu.Items[0].Bounds);
+            Mouse(menu, item.X + 20, item.Y + item.Height / 2, "click 1");
         }
 
         public static void WaitFor(Func<bool> condition, int seconds = 15)
@@ -98,16 +104,31 @@ namespace TinyTaskbar.Tests
         public void Exit()
         {
             Form.Invoke((MethodInvoker)(() => typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Form.ContextMenuStrip, new object[] { EventArgs.Empty })));
-            Assert.True(thread.Join(10000));
+            Assert.True(Ended());
+        }
+
+        public bool Ended()
+        {
+            return thread.Join(10000);
         }
 
         public void Dispose()
         {
-            if (thread.IsAlive)
+            try
             {
-                Exit();
+                if (thread.IsAlive)
+                {
+                    Exit();
+                }
             }
-            started.Where(process => !process.HasExited).ToList().ForEach(process => process.Kill());
+            finally
+            {
+                foreach (Process process in started.Where(process => !process.HasExited))
+                {
+                    process.Kill();
+                    process.WaitForExit();
+                }
+            }
         }
     }
 }
