@@ -27,6 +27,7 @@ namespace TinyTaskbar.Tests
 
         public Bar Start()
         {
+            thread.IsBackground = true;
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
             WaitFor(() => (Form = Application.OpenForms.OfType<MainForm>().FirstOrDefault()) != null && Form.IsHandleCreated && Field("checkButtons") != null);
