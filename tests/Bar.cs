@@ -27,6 +27,8 @@ namespace TinyTaskbar.Tests
 
         public Bar Start()
         {
+            // A bar started while the processes of the test before it still end can hang under Mono.
+            Thread.Sleep(2000);
             thread.IsBackground = true;
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
