@@ -53,8 +53,8 @@ namespace TinyTaskbar
 
         public MainForm()
         {
-            // Turned off because the background tasks and timers touch controls directly rather
-            // than through Invoke.
+            // Turned off because the background tasks and timers touch some controls directly
+            // rather than through Invoke; adding, removing and laying out buttons goes through it.
             Control.CheckForIllegalCrossThreadCalls = false;
             InitializeComponent();
             Edge = AppBarEdges.Bottom;
@@ -569,7 +569,7 @@ namespace TinyTaskbar
         private void RemoveTaskbarButton(int buttonNr)
         {
             int arrayIndex = taskbarButtons[buttonNr].Index;
-            Controls.RemoveAt(arrayIndex);
+            Invoke((MethodInvoker)(() => Controls.RemoveAt(arrayIndex)));
             taskbarButtons.RemoveAt(buttonNr);
             for (int i = 0; i < taskbarButtons.Count; i++)
             {
@@ -655,11 +655,14 @@ namespace TinyTaskbar
             // Lays out buttons by list position, not by Index, so the visible order always follows
             // taskbarButtons. Each slot is buttonWidth wide, starting 4 pixels in, and
             // ButtonSpacing pixels of each slot are left as a gap.
-            for (int i = 0; i < taskbarButtons.Count; i++)
+            Invoke((MethodInvoker)(() =>
             {
-                taskbarButtons[i].Button.Location = new Point(4 + (buttonWidth * i), 0);
-                taskbarButtons[i].Button.Size = new Size(buttonWidth - Settings.Default.ButtonSpacing, Settings.Default.TaskbarHeight);
-            }
+                for (int i = 0; i < taskbarButtons.Count; i++)
+                {
+                    taskbarButtons[i].Button.Location = new Point(4 + (buttonWidth * i), 0);
+                    taskbarButtons[i].Button.Size = new Size(buttonWidth - Settings.Default.ButtonSpacing, Settings.Default.TaskbarHeight);
+                }
+            }));
         }
 
         /// <summary>

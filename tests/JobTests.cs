@@ -43,6 +43,19 @@ namespace TinyTaskbar.Tests
         }
 
         [Fact]
+        public void AWindowOpenedLaterGetsAHighlightedButtonAtTheEnd()
+        {
+            using (var bar = new Bar())
+            {
+                bar.Window("First");
+                bar.Start();
+                bar.Window("Later", "XTerm");
+                Bar.WaitFor(() => bar.Labels().SequenceEqual(new[] { "First", "Later" }));
+                Assert.Equal(Settings.Default.BackDark, bar.Buttons()[1].BackColor);
+            }
+        }
+
+        [Fact]
         public void AStartedProcessGetsAButtonThatGoesWhenItStops()
         {
             using (Bar bar = new Bar().Start())
