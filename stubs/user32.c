@@ -176,8 +176,11 @@ int GetWindowRect(Window w, RECT *rect)
     return found;
 }
 
+/* Fails, as on Windows, for a handle that is no shown window, such as the 0 of a process without one. */
 int SetForegroundWindow(Window w)
 {
+    if (!IsWindowVisible(w))
+        return 0;
     Display *d = Enter();
     XRaiseWindow(d, w);
     XSetInputFocus(d, w, RevertToParent, CurrentTime);

@@ -72,6 +72,31 @@ namespace TinyTaskbar.Tests
         }
 
         [Fact]
+        public void AClickBringsTheWindowToTheFrontAndMovesTheHighlight()
+        {
+            using (var bar = new Bar())
+            {
+                int first = bar.Window("First");
+                int second = bar.Window("Second");
+                bar.Start();
+                Bar.WaitFor(() => bar.Labels().Length == 2);
+                Button[] buttons = bar.Buttons();
+                Button firstButton = buttons.Single(button => button.Controls[0].Text == "First");
+                Button secondButton = buttons.Single(button => button.Controls[0].Text == "Second");
+                // Under Mono each process gets a highlighted button (JOBS.md), xdotool's too: it
+                // waits before its click, so that button comes first.
+                bar.Mouse(firstButton.Controls[0], 20, 10, "sleep 1 click 1");
+                Bar.WaitFor(() => firstButton.BackColor == Settings.Default.BackDark && firstButton.Controls[0].BackColor == Settings.Default.BackDark);
+                Assert.Equal(first.ToString(), bar.Run("xdotool", "getwindowfocus"));
+                bar.Mouse(secondButton.Controls[1], 8, 8, "sleep 1 click 1");
+                Bar.WaitFor(() => secondButton.BackColor == Settings.Default.BackDark);
+                Assert.Equal(second.ToString(), bar.Run("xdotool", "getwindowfocus"));
+                Assert.Equal(Settings.Default.BackNormal, firstButton.BackColor);
+                Assert.Equal(Settings.Default.BackNormal, firstButton.Controls[0].BackColor);
+            }
+        }
+
+        [Fact]
         public void QuitProcessClosesTheWindowAndItsButtonGoes()
         {
             using (var bar = new Bar())
