@@ -54,7 +54,7 @@ namespace TinyTaskbar
         public MainForm()
         {
             // Turned off because the background tasks and timers touch some controls directly
-            // rather than through Invoke; adding, removing and laying out buttons goes through it.
+            // rather than through Invoke; what changes the shown buttons and tray image goes through it.
             Control.CheckForIllegalCrossThreadCalls = false;
             InitializeComponent();
             Edge = AppBarEdges.Bottom;
@@ -369,7 +369,7 @@ namespace TinyTaskbar
                 {
                     if (AddTaskbarButton(processId))
                     {
-                        SetButtonHighlighted(taskbarButtons.Count - 1);
+                        Invoke((MethodInvoker)(() => SetButtonHighlighted(taskbarButtons.Count - 1)));
                     }
                 }
                 handlingNewProcess.Set();
@@ -413,7 +413,7 @@ namespace TinyTaskbar
                         {
                             if (AddTaskbarButton((IntPtr)element.Current.NativeWindowHandle))
                             {
-                                SetButtonHighlighted(taskbarButtons.Count - 1);
+                                Invoke((MethodInvoker)(() => SetButtonHighlighted(taskbarButtons.Count - 1)));
                             }
                         }
                     }
@@ -544,7 +544,7 @@ namespace TinyTaskbar
                     }
                     if (!button.Button.Controls[buttonLabelControlNr].Text.Equals(FirstPart(s)))
                     {
-                        button.Button.Controls[buttonLabelControlNr].Text = FirstPart(s);
+                        Invoke((MethodInvoker)(() => button.Button.Controls[buttonLabelControlNr].Text = FirstPart(s)));
                     }
                 }
             }
@@ -771,9 +771,12 @@ namespace TinyTaskbar
             system = new Bitmap(systrayBitmapWidth, Settings.Default.TaskbarHeight - 2);
             Graphics.FromImage(system).DrawImage(bmp, 0, 0, new Rectangle(new Point(systrayBitmapLeft, 5),
                 new Size(systrayBitmapWidth, Settings.Default.TaskbarHeight - 2)), GraphicsUnit.Pixel);
-            systrayBox.Location = new Point(Screen.PrimaryScreen.WorkingArea.Width - systrayBitmapWidth - 1, 1);
-            systrayBox.Width = systrayBitmapWidth;
-            systrayBox.Image = system;
+            Invoke((MethodInvoker)(() =>
+            {
+                systrayBox.Location = new Point(Screen.PrimaryScreen.WorkingArea.Width - systrayBitmapWidth - 1, 1);
+                systrayBox.Width = systrayBitmapWidth;
+                systrayBox.Image = system;
+            }));
         }
 
         /// <summary>
