@@ -257,7 +257,8 @@ int PrintWindow(Window w, void *hdc, unsigned int flags)
 }
 
 /* While a mouse button is down Mono holds the X pointer grab, so the capture goes to Mono:
-   Control.FromHandle(w).Capture = true, through Mono's embedding API. */
+   Control.FromHandle(w).Capture = true, through Mono's embedding API. X grabs only a shown window,
+   so the control is shown first. */
 Window SetCapture(Window w)
 {
     void *(*imageLoaded)(const char *) = dlsym(RTLD_DEFAULT, "mono_image_loaded");
@@ -267,9 +268,12 @@ Window SetCapture(Window w)
     void *control = classFromName(imageLoaded("System.Windows.Forms"), "System.Windows.Forms", "Control");
     void *arguments[1] = { &w };
     void *target = invoke(methodFromName(control, "FromHandle", 1), NULL, arguments, NULL);
-    int capture = 1;
-    arguments[0] = &capture;
+    int on = 1;
+    arguments[0] = &on;
     if (target)
+    {
+        invoke(methodFromName(control, "set_Visible", 1), target, arguments, NULL);
         invoke(methodFromName(control, "set_Capture", 1), target, arguments, NULL);
+    }
     return 0;
 }

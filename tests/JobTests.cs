@@ -137,7 +137,7 @@ namespace TinyTaskbar.Tests
                 bar.Start();
                 Bar.WaitFor(() => bar.Labels().Length == 2);
                 string[] labels = bar.Labels();
-                bar.Mouse(bar.Buttons()[0].Controls[0], 20, 10, "mousedown 1 sleep 0.3 mousemove_relative 20 0 sleep 0.5 mousemove_relative 150 0 sleep 0.5 mousemove_relative 150 0 sleep 0.5 mouseup 1");
+                bar.Mouse(bar.Buttons()[1].Controls[0], 20, 10, "mousedown 1 sleep 0.3 mousemove_relative -- -20 0 sleep 0.5 mousemove_relative -- -100 0 sleep 0.5 mousemove_relative -- -100 0 sleep 0.5 mouseup 1");
                 Bar.WaitFor(() => bar.Labels().SequenceEqual(labels.Reverse()));
             }
         }
