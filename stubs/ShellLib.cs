@@ -1,6 +1,6 @@
 // Stand-in for ShellLib, an outside shell library that no registry serves, whose
 // ApplicationDesktopToolbar registers a form as a Windows app bar. Here the form is only docked to
-// its Edge of the primary screen and kept on top.
+// the bottom of the primary screen, the one Edge that MainForm sets, and kept on top.
 using System;
 using System.Drawing;
 using System.Windows.Forms;
@@ -9,9 +9,6 @@ namespace ShellLib
 {
     public enum AppBarEdges
     {
-        Left,
-        Top,
-        Right,
         Bottom
     }
 
@@ -38,21 +35,7 @@ namespace ShellLib
             Rectangle screen = Screen.PrimaryScreen.Bounds;
             StartPosition = FormStartPosition.Manual;
             TopMost = true;
-            switch (Edge)
-            {
-                case AppBarEdges.Left:
-                    Bounds = new Rectangle(screen.Left, screen.Top, Width, screen.Height);
-                    break;
-                case AppBarEdges.Top:
-                    Bounds = new Rectangle(screen.Left, screen.Top, screen.Width, Height);
-                    break;
-                case AppBarEdges.Right:
-                    Bounds = new Rectangle(screen.Right - Width, screen.Top, Width, screen.Height);
-                    break;
-                case AppBarEdges.Bottom:
-                    Bounds = new Rectangle(screen.Left, screen.Bottom - Height, screen.Width, Height);
-                    break;
-            }
+            Bounds = new Rectangle(screen.Left, screen.Bottom - Height, screen.Width, Height);
             base.OnLoad(e);
         }
     }

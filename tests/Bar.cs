@@ -103,13 +103,20 @@ namespace TinyTaskbar.Tests
             }
         }
 
+        /// <summary>
+        /// Under Mono every process gets a button that reads "null" (JOBS.md), and the process
+        /// watcher, which the bar never stops, removes it when its process ends: after the bar has
+        /// closed, that call ends this runner. So a test quits the bar once the sweep has removed them.
+        /// </summary>
+        public void WaitForTheSweep()
+        {
+            WaitFor(() => !Labels().Contains("null"));
+        }
+
         /// <summary>Quits through the bar's menu, as a click in it does.</summary>
         public void Exit()
         {
-            // Under Mono every process gets a button that reads "null" (JOBS.md), and the process
-            // watcher, which the bar never stops, removes it when its process ends: after the bar
-            // has closed, that call ends this runner. So the bar quits once the sweep has removed them.
-            WaitFor(() => !Labels().Contains("null"));
+            WaitForTheSweep();
             Form.Invoke((MethodInvoker)(() => typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Form.ContextMenuStrip, new object[] { EventArgs.Empty })));
             Assert.True(Ended());
         }

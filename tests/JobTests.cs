@@ -19,8 +19,7 @@ namespace TinyTaskbar.Tests
             {
                 Assert.Equal(new Rectangle(area.Left, area.Bottom - Settings.Default.TaskbarHeight, area.Width, Settings.Default.TaskbarHeight),
                     bar.OnUi(() => bar.Form.RectangleToScreen(bar.Form.ClientRectangle)));
-                // As in Bar.Exit: the bar quits once the sweep has removed the processes' buttons.
-                Bar.WaitFor(() => bar.Labels().Length == 0);
+                bar.WaitForTheSweep();
                 Bar.WaitFor(() =>
                 {
                     bar.Mouse(bar.Form, area.Width / 2, 10, "click 3 sleep 0.5");
