@@ -133,10 +133,15 @@ namespace TinyTaskbar
         {
             if (((MouseEventArgs)eventArgs).Button == MouseButtons.Left)
             {
-                lock (accessTaskbarButtons)
+                // The lock is taken by a task: a task that holds it can be waiting on Invoke, which
+                // needs this thread.
+                Task.Run(() =>
                 {
-                    SetButtonHighlighted(FindButtonByHandle(((Control)sender).Handle, buttonLabelControlNr));
-                }
+                    lock (accessTaskbarButtons)
+                    {
+                        Invoke((MethodInvoker)(() => SetButtonHighlighted(FindButtonByHandle(((Control)sender).Handle, buttonLabelControlNr))));
+                    }
+                });
             }
         }
 
@@ -144,17 +149,22 @@ namespace TinyTaskbar
         {
             if (((MouseEventArgs)eventArgs).Button == MouseButtons.Left)
             {
-                lock (accessTaskbarButtons)
+                // The lock is taken by a task: a task that holds it can be waiting on Invoke, which
+                // needs this thread.
+                Task.Run(() =>
                 {
-                    SetButtonHighlighted(FindButtonByHandle(((Control)sender).Handle, buttonIconControlNr));
-                }
+                    lock (accessTaskbarButtons)
+                    {
+                        Invoke((MethodInvoker)(() => SetButtonHighlighted(FindButtonByHandle(((Control)sender).Handle, buttonIconControlNr))));
+                    }
+                });
             }
         }
 
         /// <summary>
-        /// Stops both timers and the automation handlers before saving, so no callback changes the
-        /// list while it is being written. It then stores each button's process id and handle in
-        /// display order.
+        /// Stops both timers, the process watchers and the automation handlers before saving, so no
+        /// further event changes the list while it is being written. It then stores each button's
+        /// process id and handle in display order.
         /// </summary>
         private void ExitApplication_Click(object sender, EventArgs e)
         {
@@ -166,6 +176,14 @@ namespace TinyTaskbar
             if (checkButtons != null)
             {
                 checkButtons.Change(int.MaxValue, int.MaxValue);
+            }
+            if (watchProcessStarted != null)
+            {
+                watchProcessStarted.Stop();
+            }
+            if (watchProcessStopped != null)
+            {
+                watchProcessStopped.Stop();
             }
             Automation.RemoveAllEventHandlers();
             userSettings.SavedButtonInfos.Clear();
@@ -188,14 +206,18 @@ namespace TinyTaskbar
             {
                 btnNr = buttonIconControlNr;
             }
-            lock (accessTaskbarButtons)
+            IntPtr sourceHandle = ((ContextMenuStrip)((ToolStripItem)sender).Owner).SourceControl.Handle;
+            Task.Run(() =>
             {
-                int i = FindButtonByHandle(((ContextMenuStrip)((ToolStripItem)sender).Owner).SourceControl.Handle, btnNr);
-                if (i < taskbarButtons.Count)
+                lock (accessTaskbarButtons)
                 {
-                    NativeMethods.SendMessage(taskbarButtons[i].WindowHandle, NativeMethods.WM_CLOSE, IntPtr.Zero, IntPtr.Zero);
+                    int i = FindButtonByHandle(sourceHandle, btnNr);
+                    if (i < taskbarButtons.Count)
+                    {
+                        NativeMethods.SendMessage(taskbarButtons[i].WindowHandle, NativeMethods.WM_CLOSE, IntPtr.Zero, IntPtr.Zero);
+                    }
                 }
-            }
+            });
         }
 
         private void ButtonLabel_MouseDown(object notUsed, MouseEventArgs eventArgs)
@@ -336,8 +358,8 @@ namespace TinyTaskbar
 
         /// <summary>
         /// Polls the new process for a main window title up to 30 times, 150 ms apart, about 4.5
-        /// seconds in all. If the process has exited, the task sets handlingNewProcess again and
-        /// returns.
+        /// seconds in all. However the task ends, even when the process exits while it is added, it
+        /// sets handlingNewProcess again.
         /// </summary>
         private void NewProcessEventHandler(object sender, EventArrivedEventArgs eventArgs)
         {
@@ -365,14 +387,20 @@ namespace TinyTaskbar
                     Thread.Sleep(150);
                 }
                 Thread.Sleep(300);
-                lock (accessTaskbarButtons)
+                try
                 {
-                    if (AddTaskbarButton(processId))
+                    lock (accessTaskbarButtons)
                     {
-                        Invoke((MethodInvoker)(() => SetButtonHighlighted(taskbarButtons.Count - 1)));
+                        if (AddTaskbarButton(processId))
+                        {
+                            Invoke((MethodInvoker)(() => SetButtonHighlighted(taskbarButtons.Count - 1)));
+                        }
                     }
                 }
-                handlingNewProcess.Set();
+                finally
+                {
+                    handlingNewProcess.Set();
+                }
             });
         }
 
@@ -400,17 +428,15 @@ namespace TinyTaskbar
                             Thread.Sleep(150);
                         }
                         Thread.Sleep(300);
-                        // This check runs outside the lock, so a button added in the meantime can
-                        // still produce a duplicate.
-                        foreach (TaskbarButton button in taskbarButtons)
-                        {
-                            if (element.Current.NativeWindowHandle == (int)button.WindowHandle)
-                            {
-                                return;
-                            }
-                        }
                         lock (accessTaskbarButtons)
                         {
+                            foreach (TaskbarButton button in taskbarButtons)
+                            {
+                                if (element.Current.NativeWindowHandle == (int)button.WindowHandle)
+                                {
+                                    return;
+                                }
+                            }
                             if (AddTaskbarButton((IntPtr)element.Current.NativeWindowHandle))
                             {
                                 Invoke((MethodInvoker)(() => SetButtonHighlighted(taskbarButtons.Count - 1)));
@@ -507,7 +533,9 @@ namespace TinyTaskbar
                 {
                     if (processId == taskbarButtons[i].ProcessId)
                     {
+                        Button removed = taskbarButtons[i].Button;
                         RemoveTaskbarButton(i);
+                        Invoke((MethodInvoker)(() => removed.Dispose()));
                         break;
                     }
                 }
@@ -526,7 +554,9 @@ namespace TinyTaskbar
                 {
                     if (!NativeMethods.IsWindow(taskbarButtons[i].WindowHandle))
                     {
+                        Button removed = taskbarButtons[i].Button;
                         RemoveTaskbarButton(i);
+                        Invoke((MethodInvoker)(() => removed.Dispose()));
                         i--;
                     }
                 }
@@ -535,8 +565,16 @@ namespace TinyTaskbar
                     string s = "";
                     if (button.ProcessId != 0)
                     {
-                        // Throws if the process has exited since the sweep above.
-                        s = Process.GetProcessById(button.ProcessId).MainWindowTitle;
+                        // A process that has exited since the sweep above keeps its label until its
+                        // button goes.
+                        try
+                        {
+                            s = Process.GetProcessById(button.ProcessId).MainWindowTitle;
+                        }
+                        catch
+                        {
+                            continue;
+                        }
                     }
                     else
                     {
@@ -553,6 +591,10 @@ namespace TinyTaskbar
         private void InsertTaskbarButton(TaskbarButton taskbarButton, int newButtonNr)
         {
             taskbarButtons.Insert(newButtonNr, taskbarButton);
+            if (newButtonNr <= highlightedButtonNr)
+            {
+                highlightedButtonNr++;
+            }
             taskbarButtons[newButtonNr].Index = Controls.Count;
             Invoke((MethodInvoker)(() =>
             {
@@ -571,6 +613,10 @@ namespace TinyTaskbar
             int arrayIndex = taskbarButtons[buttonNr].Index;
             Invoke((MethodInvoker)(() => Controls.RemoveAt(arrayIndex)));
             taskbarButtons.RemoveAt(buttonNr);
+            if (buttonNr < highlightedButtonNr)
+            {
+                highlightedButtonNr--;
+            }
             for (int i = 0; i < taskbarButtons.Count; i++)
             {
                 if (taskbarButtons[i].Index > arrayIndex)
@@ -738,6 +784,7 @@ namespace TinyTaskbar
             var hdcBitmap = gg.GetHdc();
             NativeMethods.PrintWindow(hTrayNotifyWnd, hdcBitmap, 0);
             gg.ReleaseHdc(hdcBitmap);
+            gg.Dispose();
 
             Bitmap system;
             for (int x = 10; x < bmp.Width; x = x + 5)
@@ -769,13 +816,22 @@ namespace TinyTaskbar
                 }
             }
             system = new Bitmap(systrayBitmapWidth, Settings.Default.TaskbarHeight - 2);
-            Graphics.FromImage(system).DrawImage(bmp, 0, 0, new Rectangle(new Point(systrayBitmapLeft, 5),
-                new Size(systrayBitmapWidth, Settings.Default.TaskbarHeight - 2)), GraphicsUnit.Pixel);
+            using (Graphics g = Graphics.FromImage(system))
+            {
+                g.DrawImage(bmp, 0, 0, new Rectangle(new Point(systrayBitmapLeft, 5),
+                    new Size(systrayBitmapWidth, Settings.Default.TaskbarHeight - 2)), GraphicsUnit.Pixel);
+            }
+            bmp.Dispose();
             Invoke((MethodInvoker)(() =>
             {
                 systrayBox.Location = new Point(Screen.PrimaryScreen.WorkingArea.Width - systrayBitmapWidth - 1, 1);
                 systrayBox.Width = systrayBitmapWidth;
+                Image shown = systrayBox.Image;
                 systrayBox.Image = system;
+                if (shown != null)
+                {
+                    shown.Dispose();
+                }
             }));
         }
 

@@ -40,6 +40,7 @@ namespace System.Management
         private readonly bool watchesStarts;
         private HashSet<int> knownProcessIds;
         private Timer timer;
+        private volatile bool stopped;
 
         public event EventArrivedEventHandler EventArrived;
 
@@ -54,6 +55,11 @@ namespace System.Management
             timer = new Timer(Poll, null, 250, Timeout.Infinite);
         }
 
+        public void Stop()
+        {
+            stopped = true;
+        }
+
         private static HashSet<int> ProcessIds()
         {
             return new HashSet<int>(Process.GetProcesses().Select(process => process.Id));
@@ -61,6 +67,10 @@ namespace System.Management
 
         private void Poll(object notUsed)
         {
+            if (stopped)
+            {
+                return;
+            }
             HashSet<int> processIds = ProcessIds();
             foreach (int processId in watchesStarts ? processIds.Except(knownProcessIds) : knownProcessIds.Except(processIds))
             {

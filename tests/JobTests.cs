@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
@@ -94,6 +95,16 @@ namespace TinyTaskbar.Tests
                 Assert.Equal(second.ToString(), bar.Run("xdotool", "getwindowfocus"));
                 Assert.Equal(Settings.Default.BackNormal, firstButton.BackColor);
                 Assert.Equal(Settings.Default.BackNormal, firstButton.Controls[0].BackColor);
+                // The bar's tasks wait on Invoke while they hold the lock: a click must leave the UI
+                // thread free for them.
+                bool served;
+                lock (bar.Field("accessTaskbarButtons"))
+                {
+                    bar.Mouse(firstButton.Controls[0], 20, 10, "click 1 sleep 1");
+                    served = bar.Form.BeginInvoke((MethodInvoker)(() => { })).AsyncWaitHandle.WaitOne(5000);
+                }
+                Assert.True(served);
+                Bar.WaitFor(() => firstButton.BackColor == Settings.Default.BackDark);
             }
         }
 
@@ -152,8 +163,11 @@ namespace TinyTaskbar.Tests
                 Bar.WaitFor(() => bar.Field("systrayBox") is PictureBox box && bar.OnUi(() => box.Image != null && box.Right == area.Width - 1));
                 var tray = (PictureBox)bar.Field("systrayBox");
                 var image = (Bitmap)bar.OnUi(() => tray.Image);
-                Assert.Equal(3, Enumerable.Range(0, image.Width).Select(x => image.GetPixel(x, 10)).Where(colour => colour.R + colour.G + colour.B > 0).Distinct().Count());
+                Assert.Equal(3, bar.OnUi(() => Enumerable.Range(0, image.Width).Select(x => image.GetPixel(x, 10)).Where(colour => colour.R + colour.G + colour.B > 0).Distinct().Count()));
                 Assert.Equal(bar.Form.Width - tray.Width - 10, (int)bar.Field("buttonAreaWidth"));
+                // Each refresh releases the image it replaces.
+                Bar.WaitFor(() => bar.OnUi(() => tray.Image) != image);
+                Assert.Throws<ArgumentException>(() => image.Width);
             }
         }
 
