@@ -358,8 +358,8 @@ namespace TinyTaskbar
 
         /// <summary>
         /// Polls the new process for a main window title up to 30 times, 150 ms apart, about 4.5
-        /// seconds in all. However the task ends, even when the process exits while it is added, it
-        /// sets handlingNewProcess again.
+        /// seconds in all. The task sets handlingNewProcess again however it ends, also when the
+        /// process exits.
         /// </summary>
         private void NewProcessEventHandler(object sender, EventArrivedEventArgs eventArgs)
         {
@@ -369,26 +369,25 @@ namespace TinyTaskbar
                 // While this is reset, OnWindowOpened waits, so a window from a starting process
                 // is added by process id and does not also get a handle-based button.
                 handlingNewProcess.Reset();
-                int i;
-                for (i = 0; i < 30; i++)
-                {
-                    try
-                    {
-                        if (Process.GetProcessById(processId).MainWindowTitle.Length > 0)
-                        {
-                            break;
-                        }
-                    }
-                    catch
-                    {
-                        handlingNewProcess.Set();
-                        return;
-                    }
-                    Thread.Sleep(150);
-                }
-                Thread.Sleep(300);
                 try
                 {
+                    int i;
+                    for (i = 0; i < 30; i++)
+                    {
+                        try
+                        {
+                            if (Process.GetProcessById(processId).MainWindowTitle.Length > 0)
+                            {
+                                break;
+                            }
+                        }
+                        catch
+                        {
+                            return;
+                        }
+                        Thread.Sleep(150);
+                    }
+                    Thread.Sleep(300);
                     lock (accessTaskbarButtons)
                     {
                         if (AddTaskbarButton(processId))

@@ -104,9 +104,9 @@ namespace TinyTaskbar.Tests
         }
 
         /// <summary>
-        /// Under Mono every process gets a button that reads "null" (JOBS.md), and the process
-        /// watcher, which the bar never stops, removes it when its process ends: after the bar has
-        /// closed, that call ends this runner. So a test quits the bar once the sweep has removed them.
+        /// Under Mono every process gets a button that reads "null" (JOBS.md), and the sweep removes
+        /// it: a sweep or process event still running when the bar closes, which Exit does not wait
+        /// for, ends this runner. So a test quits the bar once the sweep has removed them.
         /// </summary>
         public void WaitForTheSweep()
         {
