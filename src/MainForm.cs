@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Windows.Forms;
 using System.Management;
-using System.Reflection;
 using System.Text;
 using System.Diagnostics;
 using System.Threading.Tasks;
@@ -482,7 +481,7 @@ namespace TinyTaskbar
                 if (NativeMethods.GetWindowTextLength((IntPtr)processIdOrWindowHandle) == 0)
                     return false;
                 windowHandle = (IntPtr)processIdOrWindowHandle;
-                windowTitle = GetWindowTitle((IntPtr)processIdOrWindowHandle);
+                windowTitle = GetWindowTitle(windowHandle);
             }
             var btn = new Button
             {
@@ -681,7 +680,7 @@ namespace TinyTaskbar
         /// </summary>
         private void UpdateTaskbarButtonWidth()
         {
-            if (((buttonWidth * taskbarButtons.Count) > buttonAreaWidth))
+            if ((buttonWidth * taskbarButtons.Count) > buttonAreaWidth)
             {
                 buttonWidth = buttonAreaWidth / taskbarButtons.Count;
                 if (buttonWidth > Settings.Default.ButtonMaxWidth)
@@ -762,11 +761,11 @@ namespace TinyTaskbar
                 };
                 systrayBox.MouseLeave += (sender, e) =>
                 {
-                    refreshSystray.Change(0, (int)Settings.Default.SystrayIntervalSlow);
+                    refreshSystray.Change(0, Settings.Default.SystrayIntervalSlow);
                 };
                 Controls.Add(systrayBox);
             }));
-            refreshSystray = new System.Threading.Timer(RefreshSystrayProc, null, 0, (int)Settings.Default.SystrayIntervalSlow);
+            refreshSystray = new System.Threading.Timer(RefreshSystrayProc, null, 0, Settings.Default.SystrayIntervalSlow);
         }
 
         /// <summary>
