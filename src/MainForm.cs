@@ -370,8 +370,7 @@ namespace TinyTaskbar
                 handlingNewProcess.Reset();
                 try
                 {
-                    int i;
-                    for (i = 0; i < 30; i++)
+                    for (int i = 0; i < 30; i++)
                     {
                         try
                         {
@@ -560,7 +559,7 @@ namespace TinyTaskbar
                 }
                 foreach (TaskbarButton button in taskbarButtons)
                 {
-                    string s = "";
+                    string s;
                     if (button.ProcessId != 0)
                     {
                         // A process that has exited since the sweep above keeps its label until its
@@ -726,8 +725,7 @@ namespace TinyTaskbar
                     NativeMethods.GetClassName(windowHandle, className, 62);
                     if (Settings.Default.TaskbarWindowClasses.Contains(className.ToString()))
                     {
-                        int i = 0;
-                        for (i = 0; i < taskbarButtons.Count; i++)
+                        for (int i = 0; i < taskbarButtons.Count; i++)
                         {
                             if (windowHandle == taskbarButtons[i].WindowHandle)
                             {
@@ -784,7 +782,6 @@ namespace TinyTaskbar
             gg.ReleaseHdc(hdcBitmap);
             gg.Dispose();
 
-            Bitmap system;
             for (int x = 10; x < bmp.Width; x = x + 5)
             {
                 Color rgb = bmp.GetPixel(x, Settings.Default.SystrayIconSize.Height);
@@ -813,7 +810,7 @@ namespace TinyTaskbar
                     UpdateTaskbarButtonWidth();
                 }
             }
-            system = new Bitmap(systrayBitmapWidth, Settings.Default.TaskbarHeight - 2);
+            Bitmap system = new Bitmap(systrayBitmapWidth, Settings.Default.TaskbarHeight - 2);
             using (Graphics g = Graphics.FromImage(system))
             {
                 g.DrawImage(bmp, 0, 0, new Rectangle(new Point(systrayBitmapLeft, 5),
@@ -897,8 +894,7 @@ namespace TinyTaskbar
         {
             try
             {
-                IntPtr hIcon;
-                hIcon = NativeMethods.SendMessage(windowHandle, NativeMethods.WM_GETICON, NativeMethods.ICON_SMALL2, IntPtr.Zero);
+                IntPtr hIcon = NativeMethods.SendMessage(windowHandle, NativeMethods.WM_GETICON, NativeMethods.ICON_SMALL2, IntPtr.Zero);
                 if (hIcon == IntPtr.Zero)
                     hIcon = GetClassLongPtr(windowHandle, NativeMethods.GCL_HICON);
                 if (hIcon == IntPtr.Zero)
