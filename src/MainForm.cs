@@ -341,16 +341,16 @@ namespace TinyTaskbar
             dragForm.Close();
             lock (accessTaskbarButtons)
             {
-                int newButNo = (dragForm.Location.X / buttonWidth) + 1;
+                int newButtonNr = (dragForm.Location.X / buttonWidth) + 1;
                 if (dragForm.Location.X < 0)
                 {
-                    newButNo = 0;
+                    newButtonNr = 0;
                 }
-                if (newButNo > taskbarButtons.Count)
+                if (newButtonNr > taskbarButtons.Count)
                 {
-                    newButNo = taskbarButtons.Count;
+                    newButtonNr = taskbarButtons.Count;
                 }
-                InsertTaskbarButton(draggedTaskbarButton, newButNo);
+                InsertTaskbarButton(draggedTaskbarButton, newButtonNr);
             }
             isDraggingStarted = false;
         }
@@ -559,14 +559,14 @@ namespace TinyTaskbar
                 }
                 foreach (TaskbarButton button in taskbarButtons)
                 {
-                    string s;
+                    string windowTitle;
                     if (button.ProcessId != 0)
                     {
                         // A process that has exited since the sweep above keeps its label until its
                         // button goes.
                         try
                         {
-                            s = Process.GetProcessById(button.ProcessId).MainWindowTitle;
+                            windowTitle = Process.GetProcessById(button.ProcessId).MainWindowTitle;
                         }
                         catch
                         {
@@ -575,11 +575,11 @@ namespace TinyTaskbar
                     }
                     else
                     {
-                        s = GetWindowTitle(button.WindowHandle);
+                        windowTitle = GetWindowTitle(button.WindowHandle);
                     }
-                    if (!button.Button.Controls[buttonLabelControlNr].Text.Equals(FirstPart(s)))
+                    if (!button.Button.Controls[buttonLabelControlNr].Text.Equals(FirstPart(windowTitle)))
                     {
-                        Invoke((MethodInvoker)(() => button.Button.Controls[buttonLabelControlNr].Text = FirstPart(s)));
+                        Invoke((MethodInvoker)(() => button.Button.Controls[buttonLabelControlNr].Text = FirstPart(windowTitle)));
                     }
                 }
             }
@@ -810,8 +810,8 @@ namespace TinyTaskbar
                     UpdateTaskbarButtonWidth();
                 }
             }
-            Bitmap system = new Bitmap(systrayBitmapWidth, Settings.Default.TaskbarHeight - 2);
-            using (Graphics g = Graphics.FromImage(system))
+            Bitmap systrayBitmap = new Bitmap(systrayBitmapWidth, Settings.Default.TaskbarHeight - 2);
+            using (Graphics g = Graphics.FromImage(systrayBitmap))
             {
                 g.DrawImage(bmp, 0, 0, new Rectangle(new Point(systrayBitmapLeft, 5),
                     new Size(systrayBitmapWidth, Settings.Default.TaskbarHeight - 2)), GraphicsUnit.Pixel);
@@ -822,7 +822,7 @@ namespace TinyTaskbar
                 systrayBox.Location = new Point(Screen.PrimaryScreen.WorkingArea.Width - systrayBitmapWidth - 1, 1);
                 systrayBox.Width = systrayBitmapWidth;
                 Image shown = systrayBox.Image;
-                systrayBox.Image = system;
+                systrayBox.Image = systrayBitmap;
                 if (shown != null)
                 {
                     shown.Dispose();
