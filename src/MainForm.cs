@@ -858,8 +858,8 @@ namespace TinyTaskbar
 
         /// <summary>
         /// Brings the button's window to the front, using the current main window for process-based
-        /// buttons, and marks the button dark. Child 0 is reset on the previously highlighted
-        /// button, while buttonLabelControlNr is darkened on the new one.
+        /// buttons, and marks the button and its label dark, the previously highlighted ones back to
+        /// normal.
         /// </summary>
         private void SetButtonHighlighted(int buttonNr)
         {
@@ -878,7 +878,7 @@ namespace TinyTaskbar
             if ((highlightedButtonNr >= 0) && (highlightedButtonNr < taskbarButtons.Count))
             {
                 taskbarButtons[highlightedButtonNr].Button.BackColor = Settings.Default.BackNormal;
-                taskbarButtons[highlightedButtonNr].Button.Controls[0].BackColor = Settings.Default.BackNormal;
+                taskbarButtons[highlightedButtonNr].Button.Controls[buttonLabelControlNr].BackColor = Settings.Default.BackNormal;
             }
             taskbarButtons[buttonNr].Button.BackColor = Settings.Default.BackDark;
             taskbarButtons[buttonNr].Button.Controls[buttonLabelControlNr].BackColor = Settings.Default.BackDark;
