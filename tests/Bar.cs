@@ -104,7 +104,7 @@ namespace TinyTaskbar.Tests
         }
 
         /// <summary>
-        /// Under Mono every process gets a button that reads "null" (JOBS.md), and the sweep removes
+        /// Under Mono every process gets a button that reads "null" (README.md), and the sweep removes
         /// it: a sweep or process event still running when the bar closes, which Exit does not wait
         /// for, ends this runner. So a test quits the bar once the sweep has removed them.
         /// </summary>

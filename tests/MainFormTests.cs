@@ -9,7 +9,7 @@ using Xunit;
 
 namespace TinyTaskbar.Tests
 {
-    public class JobTests
+    public class MainFormTests
     {
         private static readonly Rectangle area = Screen.PrimaryScreen.WorkingArea;
 
@@ -85,7 +85,7 @@ namespace TinyTaskbar.Tests
                 Button[] buttons = bar.Buttons();
                 Button firstButton = buttons.Single(button => button.Controls[0].Text == "First");
                 Button secondButton = buttons.Single(button => button.Controls[0].Text == "Second");
-                // Under Mono each process gets a highlighted button (JOBS.md), xdotool's too: it
+                // Under Mono each process gets a highlighted button (README.md), xdotool's too: it
                 // waits before its click, so that button comes first.
                 bar.Mouse(firstButton.Controls[0], 20, 10, "sleep 1 click 1");
                 Bar.WaitFor(() => firstButton.BackColor == Settings.Default.BackDark && firstButton.Controls[0].BackColor == Settings.Default.BackDark);
