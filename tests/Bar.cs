@@ -56,11 +56,14 @@ namespace TinyTaskbar.Tests
             return OnUi(() => Buttons().Select(button => button.Controls[0].Text).ToArray());
         }
 
-        /// <summary>Opens an xterm and returns its X window id once it is shown.</summary>
+        /// <summary>
+        /// Opens an xterm and returns its X window id once it is shown. The search keeps to the
+        /// top-level windows: under Mono a label of the bar carries its text as a window name too.
+        /// </summary>
         public int Window(string title, string windowClass = "CabinetWClass")
         {
             Launch("xterm", $"-class {windowClass} -T \"{title}\"");
-            return int.Parse(Run("xdotool", $"search --sync --onlyvisible --name \"^{title}$\""));
+            return int.Parse(Run("xdotool", $"search --sync --maxdepth 1 --onlyvisible --name \"^{title}$\""));
         }
 
         public Process Launch(string file, string arguments)

@@ -51,9 +51,11 @@ namespace TinyTaskbar.Tests
             {
                 bar.Window("First");
                 bar.Start();
+                // Under Mono each new process, the xterm's shell too, gets a highlighted "null"
+                // button (README.md) that the sweep removes: parked here, only the window gets one.
+                ((System.Management.ManagementEventWatcher)bar.Field("watchProcessStarted")).Stop();
                 bar.Window("Later", "XTerm");
-                Bar.WaitFor(() => bar.Labels().SequenceEqual(new[] { "First", "Later" }));
-                Assert.Equal(Settings.Default.BackDark, bar.Buttons()[1].BackColor);
+                Bar.WaitFor(() => bar.Labels().SequenceEqual(new[] { "First", "Later" }) && bar.Buttons()[1].BackColor == Settings.Default.BackDark);
             }
         }
 
